@@ -1,0 +1,1 @@
+namespace SolveLin.Core.Models;
