@@ -346,7 +346,7 @@ namespace SolveLin.Core.Billing
                 new(),
                 new() { "Grille", "Libellé", "Montant (EUR)" }
             };
-            rows.AddRange(grids.Rows.Select(r => new List<string> { r.Grid, r.Label, Amount(r.Cents) }));
+            rows.AddRange(grids.Rows.Select(r => new List<string> { r.Code, r.Label, Amount(r.Cents) }));
             rows.Add(new());
             rows.Add(new() { "XX", "Total des taxes dues (54 + 63)", Amount(grids.Due) });
             rows.Add(new() { "YY", "Total des taxes déductibles (59 + 64)", Amount(grids.Deductible) });

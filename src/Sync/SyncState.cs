@@ -4,4 +4,4 @@ namespace SolveLin.Core.Sync;
 /// Offline is a separate state from Failed, so that an unreachable server is not reported as a sync
 /// error.
 /// </summary>
-public enum SyncState { Idle, Syncing, Offline, Failed }
+public enum SyncState { Unknown, Idle, Syncing, Offline, Failed }

@@ -1,0 +1,64 @@
+using Microsoft.Data.Sqlite;
+using SolveLin.Core.Billing;
+using SolveLin.Core.Models;
+using SolveLin.Core.Storage;
+using SolveLin.Core.Tools;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace SolveLin.Core.Tests;
+
+/// <summary>Each test in its own AppPaths.Root, with the process-wide state reset.</summary>
+public abstract class TempRoot : IDisposable
+{
+    protected readonly string Root = Path.Combine(Path.GetTempPath(), "solvelin-" + Guid.NewGuid().ToString("N"));
+
+    protected TempRoot()
+    {
+        Directory.CreateDirectory(Root);
+        AppPaths.Root = Root;
+        Preferences.Reload();
+        Branding.Shared.Reset();
+        Environment.SetEnvironmentVariable("RALSARIO_SERVER", null);
+    }
+
+    public virtual void Dispose()
+    {
+        SqliteConnection.ClearAllPools();
+        try { Directory.Delete(Root, true); } catch { }
+    }
+
+    /// <summary>The seller's billing details that issuing needs.</summary>
+    protected static void FillSeller(Library library)
+    {
+        library.Settings.Seller = new PartyInfo
+        {
+            Name = "Jean Atelier", Company = "Atelier Tuning SRL", Street = "Rue du Moteur 5", PostalCode = "4000",
+            City = "Liège", VatNumber = "BE0987.654.321", Iban = "BE68 5390 0754 7034", Bic = "GKCCBEBB",
+        };
+        library.Save();
+    }
+
+    /// <summary>The quick-start sample with a business client and a complete seller.</summary>
+    protected static (Client Client, Job Job) Sample(Library library)
+    {
+        var client = SampleData.Create(library);
+        client.VatNumber = "BE0123.456.749";
+        FillSeller(library);
+        return (client, library.Jobs.Single());
+    }
+
+    protected static async Task<BillingDocument> IssuedInvoice(Library library, Job job)
+    {
+        var invoice = BillingService.DraftFrom(library, job, "invoice");
+        await BillingService.Validate(library, invoice, null);
+        return invoice;
+    }
+
+    protected static BillingDocument Draft(Library library, string kind, Client client, params (int Cents, double Rate)[] lines)
+    {
+        var document = BillingService.NewDraft(library, kind, client);
+        document.Lines = lines.Select(l => new DocumentLine { Description = "Prestation", UnitCents = l.Cents, VatRate = l.Rate }).ToList();
+        return document;
+    }
+}
