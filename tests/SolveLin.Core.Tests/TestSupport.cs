@@ -62,3 +62,45 @@ public abstract class TempRoot : IDisposable
         return document;
     }
 }
+
+/// <summary>A test with the account server stand-in running on a free loopback port.</summary>
+public abstract class WithServer : TempRoot
+{
+    protected readonly Microsoft.AspNetCore.Builder.WebApplication Server;
+    protected readonly string Url;
+    protected readonly Api.ApiClient Api = new();
+    protected static readonly HttpClient Http = new();
+
+    protected WithServer()
+    {
+        Server = EspacePro.Server.Build(["--urls", "http://127.0.0.1:0", "--Outbox", Path.Combine(Root, "outbox")]);
+        Server.StartAsync().GetAwaiter().GetResult();
+        Url = Server.Urls.Single();
+        Environment.SetEnvironmentVariable("RALSARIO_SERVER", Url);
+    }
+
+    public override void Dispose()
+    {
+        Server.StopAsync().GetAwaiter().GetResult();
+        base.Dispose();
+    }
+
+    /// <summary>Registers an account and follows its verification link.</summary>
+    protected async Task Register(string email, string password = "motdepasse", bool verify = true)
+    {
+        var message = await Api.Register(new Api.Registration
+        {
+            FirstName = "Jean", LastName = "Atelier", Company = "Atelier Tuning SRL", Email = email, Password = password,
+        });
+        if (verify) (await Http.GetAsync(message.DevLink)).EnsureSuccessStatusCode();
+    }
+
+    protected async Task<string> SignedIn(string email = "jean@atelier.be")
+    {
+        await Register(email);
+        return (await Api.Login(email, "motdepasse", "test")).token;
+    }
+
+    /// <summary>Points the library at a loopback port where nothing listens.</summary>
+    protected static void ServerDown() => Environment.SetEnvironmentVariable("RALSARIO_SERVER", "http://127.0.0.1:9");
+}
