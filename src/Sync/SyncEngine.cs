@@ -2,6 +2,7 @@ using System.Net.Http;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using Microsoft.EntityFrameworkCore;
 using SolveLin.Core.Api;
 using SolveLin.Core.Models;
 using SolveLin.Core.Storage;
@@ -181,8 +182,48 @@ public class SyncEngine
         StateChanged?.Invoke();
     }
 
+    // Un seul enregistrement par identifiant : des uuids qui ne diffèrent que par la casse sont
+    // le même enregistrement deux fois. The one in the upper-case form that Ids gives is kept
+    // (else the first), the references to the others point at it, and the others leave the base.
     private void FixDuplicateIds()
     {
+        var db = _library.Db;
+        var clients = Merge(db.Clients, c => c.Uuid);
+        var vehicles = Merge(db.Vehicles, v => v.Uuid);
+        var jobs = Merge(db.Jobs, j => j.Uuid);
+        Merge(db.Files, f => f.Uuid);
+        var documents = Merge(db.Documents, d => d.Uuid);
+        Merge(db.Expenses, x => x.Uuid);
+        static string? Kept(Dictionary<string, string> merged, string? uuid)
+            => uuid is not null && merged.TryGetValue(uuid, out var kept) ? kept : uuid;
+        foreach (var v in _library.Vehicles) v.ClientUuid = Kept(clients, v.ClientUuid);
+        foreach (var j in _library.Jobs) j.VehicleUuid = Kept(vehicles, j.VehicleUuid);
+        foreach (var f in _library.Files)
+        {
+            f.VehicleUuid = Kept(vehicles, f.VehicleUuid);
+            f.JobUuid = Kept(jobs, f.JobUuid);
+        }
+        foreach (var d in _library.Documents)
+        {
+            d.ClientUuid = Kept(clients, d.ClientUuid);
+            d.RelatedUuid = Kept(documents, d.RelatedUuid);
+        }
+    }
+
+    /// <summary>Removes the case duplicates of one kind; returns each dropped uuid → the kept one.</summary>
+    private static Dictionary<string, string> Merge<T>(DbSet<T> set, Func<T, string> uuid) where T : class
+    {
+        var merged = new Dictionary<string, string>();
+        foreach (var group in set.Local.ToList().GroupBy(uuid, StringComparer.OrdinalIgnoreCase).Where(g => g.Count() > 1))
+        {
+            var kept = group.FirstOrDefault(x => uuid(x) == uuid(x).ToUpperInvariant()) ?? group.First();
+            foreach (var other in group.Where(x => !ReferenceEquals(x, kept)))
+            {
+                merged[uuid(other)] = uuid(kept);
+                set.Remove(other);
+            }
+        }
+        return merged;
     }
 
     // --- envoi ---------------------------------------------------------
