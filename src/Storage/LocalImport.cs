@@ -178,9 +178,10 @@ public static class LocalImport
             }
             local.SaveQuietly();
 
-            // Source folders are deleted only after the local database is saved; a failure leaves
-            // stray files rather than records pointing at missing files.
-            foreach (var file in copied)
+            // Source folders are deleted only after the local database is saved, and only for
+            // records that left it; a failure leaves stray files rather than records pointing at
+            // missing files.
+            foreach (var file in copied.Where(path => !local.Files.Any(f => local.PathOf(f) == path)))
             {
                 try { Directory.Delete(Path.GetDirectoryName(file)!, true); } catch { }
             }
@@ -204,7 +205,7 @@ public static class LocalImport
         // stored in the target.
         if (!File.Exists(destination)) File.Copy(source, destination);
         // The source path is recorded even when the copy was skipped, so its folder is still
-        // removed after import.
+        // removed after import once its record has left the local library.
         copied.Add(source);
 
         var clone = new TuneFile
