@@ -86,6 +86,7 @@ internal sealed class TextBlock : Element
 
     private static float VisibleWidth(TextLine line)
     {
+        if (line.Pieces.Count == 0) return 0;
         var last = line.Pieces[^1];
         return line.Width - last.Width + WidthOf(last.Text.TrimEnd(), last.Font, last.Spacing);
     }

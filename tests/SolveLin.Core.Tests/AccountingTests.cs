@@ -1,10 +1,11 @@
 using SolveLin.Core.Billing;
 using SolveLin.Core.Models;
+using SolveLin.Core.Storage;
 using Xunit;
 
 namespace SolveLin.Core.Tests;
 
-public class AccountingTests
+public class AccountingTests : TempRoot
 {
     private static BillingDocument Issued(string kind, string mode, params (int Cents, double Rate)[] lines) => new()
     {
@@ -65,5 +66,38 @@ public class AccountingTests
         Assert.Equal(("Mars 2026", "2026-03"), (month.Label, month.FileLabel));
         Assert.Equal("2026", new AccountingPeriod(PeriodKind.Year, new DateTime(2026, 1, 1)).FileLabel);
         Assert.Equal(new DateTime(DateTime.Today.Year, 1, 1), AccountingPeriod.Current(PeriodKind.Year).Start);
+    }
+
+    [Fact]
+    public async Task Receivables_payments_and_listings_follow_the_dates_and_thresholds()
+    {
+        using var library = new Library(LibraryId.Local);
+        var (client, job) = Sample(library);
+        var current = await IssuedInvoice(library, job);
+        var late = await IssuedInvoice(library, job);
+        late.DueDate = DateTime.Today.AddDays(-45).ToUniversalTime();
+        var paid = await IssuedInvoice(library, job);
+        BillingService.RecordPayment(paid, 49900, DateTime.Today);
+        var small = Draft(library, "invoice", new Client { LastName = "Petit", VatNumber = "BE0555.555.555" }, (10000, 21));
+        small.Buyer = PartyInfo.FromClient(new Client { LastName = "Petit", VatNumber = "BE0555.555.555" });
+        await BillingService.Validate(library, small, null);
+        var foreign = Draft(library, "invoice", null, (10000, 21));
+        foreign.VatModeValue = VatMode.ReverseCharge;
+        foreign.Buyer = new PartyInfo { Company = "Garage Paris", VatNumber = "FR 12 345678901" };
+        await BillingService.Validate(library, foreign, null);
+
+        var receivables = AccountingExport.Receivables(library);
+        Assert.Equal(new[] { late.Number, current.Number }, receivables.Take(2).Select(r => r.Document.Number));
+        Assert.Equal(("31 à 60 jours", 45), (receivables[0].Bucket, receivables[0].DaysLate));
+        Assert.Equal("Pas encore échue", receivables[1].Bucket);
+        Assert.DoesNotContain(receivables, r => r.Document == paid);
+
+        var year = AccountingPeriod.Current(PeriodKind.Year);
+        Assert.Equal(paid, Assert.Single(AccountingExport.Payments(library, year)));
+        Assert.Empty(AccountingExport.Payments(library, year.Shifted(-1)));
+        Assert.Equal(5, AccountingExport.Documents(library, year).Count);
+        Assert.Equal(new CustomerTotal("FR12345678901", "Garage Paris", 10000, 0), Assert.Single(AccountingExport.IntraCommunityListing(library, year)));
+        var listed = Assert.Single(AccountingExport.AnnualCustomerListing(library, year.Start.Year));
+        Assert.Equal(("BE0123456749", 3 * 41240), (listed.VatNumber, listed.NetCents));
     }
 }
