@@ -324,8 +324,12 @@ internal sealed class Table : Element
         var y = Rows(HeaderCells).Sum(r => Height(r, widths));
         var rows = Rows(Cells);
         var fit = 0;
-        while (fit < rows.Count && y + Height(rows[fit], widths) <= height + 0.01f)
-            y += Height(rows[fit++], widths);
+        for (; fit < rows.Count; fit++)
+        {
+            var h = Height(rows[fit], widths);
+            if (y + h > height + 0.01f) break;
+            y += h;
+        }
         if (fit == rows.Count) return (this, null);
         if (fit == 0) return (null, this);
         return (new Table { Columns = Columns, HeaderCells = HeaderCells, Cells = rows.Take(fit).SelectMany(r => r).ToList() },
@@ -360,10 +364,20 @@ internal sealed class SvgImage : Element
     public Func<Size, string> Source = _ => "";
     public bool FillsBox;
 
-    private static SKPicture? Load(string text)
+    private string? _text;
+    private Svg.Skia.SKSvg? _svg;
+
+    /// <summary>The element is measured several times before it is drawn: the same text is parsed once.</summary>
+    private SKPicture? Load(string text)
     {
-        var svg = new Svg.Skia.SKSvg();
-        return svg.FromSvg(text);
+        if (_svg is null || text != _text)
+        {
+            _svg?.Dispose();
+            _svg = new Svg.Skia.SKSvg();
+            _svg.FromSvg(text);
+            _text = text;
+        }
+        return _svg.Picture;
     }
 
     public override SKSize Measure(float width, float height)
