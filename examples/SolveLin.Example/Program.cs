@@ -1,5 +1,5 @@
 // Exemple : le démarrage rapide, une facture émise et payée, ses fichiers, puis, avec un compte,
-// l'import de la bibliothèque locale et une synchronisation.
+// une synchronisation, l'import de la bibliothèque locale et une seconde synchronisation.
 //   dotnet run --project examples/SolveLin.Example -- FOLDER [EMAIL PASSWORD]
 using System.Text;
 using SolveLin.Core.Api;
@@ -55,6 +55,9 @@ if (args.Length == 3 && Environment.GetEnvironmentVariable("RALSARIO_SERVER") is
     await auth.Login(args[1], args[2]);
     var token = TokenStore.Read()!;
     using var account = new Library(LibraryId.Account(auth.User!.Id));
+    var engine = new SyncEngine(account, auth.User.Id);
+    // Synchronise d'abord : l'import ne remplit le vendeur que si le compte n'en a pas encore.
+    await engine.Sync();
     var result = LocalImport.Import(account);
     foreach (var (key, last) in result.Counters)
     {
@@ -62,7 +65,6 @@ if (args.Length == 3 && Environment.GetEnvironmentVariable("RALSARIO_SERVER") is
         await new ApiClient().EnsureCounter(series, period, last, token);
     }
     Console.WriteLine($"Import : {result.Clients} client(s), {result.Documents} document(s)");
-    var engine = new SyncEngine(account, auth.User.Id);
     await engine.Sync();
     Console.WriteLine($"Synchronisation : {engine.State} {engine.Error}".TrimEnd());
 }

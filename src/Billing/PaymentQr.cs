@@ -42,7 +42,7 @@ public static class PaymentQr
         if (payload is null) return null;
         using var generator = new QRCodeGenerator();
         // Level M is used for both the SVG and the PNG.
-        using var data = generator.CreateQrCode(payload, QRCodeGenerator.ECCLevel.M);
+        using var data = generator.CreateQrCode(payload, QRCodeGenerator.ECCLevel.M, forceUtf8: true);
         return new SvgQRCode(data).GetGraphic(4);
     }
 
@@ -50,7 +50,7 @@ public static class PaymentQr
     public static byte[] Png(string text, int pixelsPerModule = 8)
     {
         using var generator = new QRCodeGenerator();
-        using var data = generator.CreateQrCode(text, QRCodeGenerator.ECCLevel.M);
+        using var data = generator.CreateQrCode(text, QRCodeGenerator.ECCLevel.M, forceUtf8: true);
         return new PngByteQRCode(data).GetGraphic(pixelsPerModule);
     }
 }

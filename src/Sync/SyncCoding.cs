@@ -1,5 +1,6 @@
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using SolveLin.Core.Api;
 using SolveLin.Core.Storage;
 
@@ -14,8 +15,23 @@ public static class SyncCoding
     /// <summary>Lowercase hex SHA-256, the form of <see cref="Library.Sha256Of(byte[])"/>.</summary>
     public static string Sha256(byte[] data) => Library.Sha256Of(data);
 
-    /// <summary>The payload as UTF-8 JSON, with the options the API uses.</summary>
-    public static byte[] Encode<T>(T payload) => JsonSerializer.SerializeToUtf8Bytes(payload, ApiClient.Json);
+    /// <summary>
+    /// The payload as UTF-8 JSON, with the options the API uses. Dates are written as AppDb stores
+    /// them (UTC), so a record reads back with the same hash after the library is reopened.
+    /// </summary>
+    public static byte[] Encode<T>(T payload) => JsonSerializer.SerializeToUtf8Bytes(payload, Json);
+
+    private static readonly JsonSerializerOptions Json = new(ApiClient.Json) { Converters = { new StoredDate() } };
+
+    private sealed class StoredDate : JsonConverter<DateTime>
+    {
+        public override DateTime Read(ref Utf8JsonReader reader, Type type, JsonSerializerOptions options)
+            => reader.GetDateTime();
+
+        public override void Write(Utf8JsonWriter writer, DateTime value, JsonSerializerOptions options)
+            => writer.WriteStringValue(value.Kind == DateTimeKind.Local
+                ? value.ToUniversalTime() : DateTime.SpecifyKind(value, DateTimeKind.Utc));
+    }
 
     /// <summary>
     /// Empreinte du parent et de la charge : moving a record to another parent changes it.

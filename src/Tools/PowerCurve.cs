@@ -35,13 +35,13 @@ public class PowerCurve
     /// </summary>
     public static PowerCurve? For(Library library, Job? job)
     {
+        // The Stage figures live on the job, not the vehicle, so a job without them also gives no
+        // curve.
+        if (job is not { TunedHP: > 0, TunedNm: > 0 }) return null;
         var v = library.VehicleOf(job);
         // Both stock figures must be present and positive; otherwise no curve is built rather than
         // a guessed one.
         if (v is not { StockHP: > 0, StockNm: > 0 }) return null;
-        // The Stage figures live on the job, not the vehicle, so a job without them also gives no
-        // curve.
-        if (job is not { TunedHP: > 0, TunedNm: > 0 }) return null;
 
         return new PowerCurve(v.Fuel, v.StockHP!.Value, v.StockNm!.Value,
             job.TunedHP!.Value, job.TunedNm!.Value);

@@ -220,15 +220,24 @@ public class BillingTests : TempRoot
     public async Task Payment_QR_holds_the_EPC_transfer_of_an_unpaid_issued_invoice()
     {
         var (client, job) = Sample(_library);
+        var seller = _library.Settings.Seller;
+        seller.Company = "Renard Performance & Préparation";
+        _library.Settings.Seller = seller;
         var draft = BillingService.DraftFrom(_library, job, "invoice");
         Assert.Null(PaymentQr.Payload(draft));
         var invoice = await IssuedInvoice(_library, job);
         BillingService.RecordPayment(invoice, 9900, DateTime.Today);
 
-        Assert.Equal(string.Join("\n", "BCD", "002", "1", "SCT", "GKCCBEBB", "Atelier Tuning SRL", "BE68539007547034",
-            "EUR400.00", "", "", invoice.StructuredReference), PaymentQr.Payload(invoice));
+        var payload = PaymentQr.Payload(invoice);
+        Assert.Equal(string.Join("\n", "BCD", "002", "1", "SCT", "GKCCBEBB", "Renard Performance & Préparation",
+            "BE68539007547034", "EUR400.00", "", "", invoice.StructuredReference), payload);
         Assert.Contains("<svg", PaymentQr.Svg(invoice));
-        Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, PaymentQr.Png(PaymentQr.Payload(invoice)!)[..4]);
+        // Read back as a reader that follows the declared character set (1, UTF-8) does.
+        using var image = SkiaSharp.SKBitmap.Decode(PaymentQr.Png(payload));
+        var gray = image.Pixels.Select(p => p.Red).ToArray();
+        var reader = new ZXing.BarcodeReaderGeneric { Options = { CharacterSet = "UTF-8", PureBarcode = true } };
+        Assert.Equal(payload, reader.Decode(new ZXing.RGBLuminanceSource(gray, image.Width, image.Height,
+            ZXing.RGBLuminanceSource.BitmapFormat.Gray8))?.Text);
 
         BillingService.RecordPayment(invoice, 49900, DateTime.Today);
         Assert.Null(PaymentQr.Payload(invoice));

@@ -85,6 +85,41 @@ public class SyncTests : WithServer
     }
 
     [Fact]
+    public async Task A_reopened_library_sends_nothing_unchanged_and_takes_the_other_devices_edits()
+    {
+        var token = await SignedIn();
+        On("a");
+        var a = new Library(LibraryId.Account(1));
+        var (_, job) = Sample(a);
+        job.Date = DateTime.Today.AddHours(9);
+        var invoice = await IssuedInvoice(a, job);
+        BillingService.RecordPayment(invoice, 30000, DateTime.Today);
+        a.Save();
+        await new SyncEngine(a, 1) { TokenProvider = () => token }.Sync();
+        a.Dispose();
+
+        On("b");
+        using var b = new Library(LibraryId.Account(1));
+        var syncB = new SyncEngine(b, 1) { TokenProvider = () => token };
+        await syncB.Sync();
+        BillingService.RecordPayment(b.Document(invoice.Uuid)!, 49900, DateTime.Today);
+        b.Job(job.Uuid)!.Notes = "vidange faite";
+        b.Save();
+        await syncB.Sync();
+
+        On("a");
+        using var reopened = new Library(LibraryId.Account(1));
+        await new SyncEngine(reopened, 1) { TokenProvider = () => token }.Sync();
+        var copy = reopened.Document(invoice.Uuid)!;
+        Assert.Equal((49900, "paid", "vidange faite"), (copy.PaidCents, copy.Status, reopened.Job(job.Uuid)!.Notes));
+        On("b");
+        var changed = 0;
+        syncB.DataChanged += () => changed++;
+        await syncB.Sync();
+        Assert.Equal((0, "paid"), (changed, b.Document(invoice.Uuid)!.Status));
+    }
+
+    [Fact]
     public async Task Check_remote_runs_a_cycle_only_when_the_server_is_ahead_and_counts_requests()
     {
         var token = await SignedIn();

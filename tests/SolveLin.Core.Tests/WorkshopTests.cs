@@ -169,6 +169,7 @@ public class WorkshopTests : TempRoot
         job.TunedNm = 450;
         vehicle.StockHP = 0;
         Assert.Null(PowerCurve.For(library, job));
+        Assert.Null(PowerCurve.For(library, null));
     }
 
     [Fact]
