@@ -281,11 +281,12 @@ internal static class Routes
                 });
             }
         });
-        app.MapGet("/api/app/agenda", (HttpContext c) => Results.Json(new { url = $"{Base(c.Request)}/agenda/{Me(c).AgendaToken}" }));
+        object Agenda(HttpContext c) => new { url = $"{Base(c.Request)}/agenda/{Me(c).AgendaToken}" };
+        app.MapGet("/api/app/agenda", (HttpContext c) => Results.Json(Agenda(c)));
         app.MapPost("/api/app/agenda/renew", (HttpContext c) =>
         {
             lock (store.Gate) Me(c).AgendaToken = Store.NewToken();
-            return Results.Json(new { url = $"{Base(c.Request)}/agenda/{Me(c).AgendaToken}" });
+            return Results.Json(Agenda(c));
         });
 
         // --- lecture des factures d'achat

@@ -22,22 +22,22 @@ public sealed class Document : IDocumentContainer
     public byte[] GeneratePdf()
     {
         // Every page is cut first, so that TotalPages is known when the pages are drawn.
-        var slices = new List<(PageDescriptor Page, Element Content, float Header, float Body)>();
+        var slices = new List<(PageDescriptor Page, Element Content, float Header, float Body, float Footer)>();
         PageContext.Number = PageContext.Total = 99;
         foreach (var page in _pages)
         {
             PageContext.Style = page.Style;
             var width = page.Dimensions.Width - page.Left - page.Right;
             var header = page.HeaderSlot.Measure(width, float.PositiveInfinity).Height;
-            var body = page.Dimensions.Height - page.Top - page.Bottom - header
-                - page.FooterSlot.Measure(width, float.PositiveInfinity).Height;
+            var footer = page.FooterSlot.Measure(width, float.PositiveInfinity).Height;
+            var body = page.Dimensions.Height - page.Top - page.Bottom - header - footer;
             Element? remaining = page.ContentSlot;
             while (remaining is not null)
             {
                 var (head, rest) = remaining.Split(width, body);
                 // Content too tall for any page is drawn as it is, cut at the page's edge.
                 if (head is null) (head, rest) = (remaining, null);
-                slices.Add((page, head, header, body));
+                slices.Add((page, head, header, body, footer));
                 remaining = rest;
             }
         }
@@ -47,7 +47,7 @@ public sealed class Document : IDocumentContainer
         {
             for (var i = 0; i < slices.Count; i++)
             {
-                var (page, content, header, body) = slices[i];
+                var (page, content, header, body, footer) = slices[i];
                 PageContext.Style = page.Style;
                 PageContext.Number = i + 1;
                 PageContext.Total = slices.Count;
@@ -59,7 +59,6 @@ public sealed class Document : IDocumentContainer
                 canvas.ClipRect(new SKRect(left, top + header, right, top + header + body));
                 content.Draw(canvas, new SKRect(left, top + header, right, top + header + body));
                 canvas.Restore();
-                var footer = page.FooterSlot.Measure(right - left, float.PositiveInfinity).Height;
                 page.FooterSlot.Draw(canvas, new SKRect(left, bottom - footer, right, bottom));
                 page.ForegroundSlot.Draw(canvas, new SKRect(left, top, right, bottom));
                 pdf.EndPage();

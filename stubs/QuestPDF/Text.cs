@@ -23,7 +23,7 @@ internal sealed class TextBlock : Element
         public List<Piece> Pieces = new();
         public float Width => Pieces.Sum(p => p.Width);
         public float Ascent => Pieces.Select(p => -p.Font.Metrics.Ascent).DefaultIfEmpty(0).Max();
-        public float Height;
+        public float Height => Pieces.Select(p => p.Font.Spacing).DefaultIfEmpty(0).Max();
     }
 
     private static readonly Dictionary<(string, int, bool, float), SKFont> Fonts = new();
@@ -79,8 +79,6 @@ internal sealed class TextBlock : Element
                 if (line.Pieces.Count == 0) line.Pieces.Add(new Piece("", font, color, spacing, 0));
             }
         }
-        foreach (var line in lines)
-            line.Height = line.Pieces.Select(p => p.Font.Spacing).DefaultIfEmpty(0).Max();
         return lines;
     }
 
