@@ -9,7 +9,7 @@ public class PayloadMappingTests
 {
     private static readonly DateTime When = new(2026, 5, 4, 3, 2, 1, DateTimeKind.Utc);
 
-    /// <summary>Encoded, read back as the engine reads a pulled record, and applied to a new entity.</summary>
+    /// <summary>Encoded and read back as the engine reads a pulled record.</summary>
     private static T Pulled<T>(T payload) where T : class
         => SyncCoding.Decode<T>(JsonDocument.Parse(SyncCoding.Encode(payload)).RootElement)!;
 
