@@ -96,8 +96,6 @@ public class Branding
         Background = BackgroundMood.Noir;
         Logo = null;
         LogoSha = null;
-        CompanyName = null;
-        Folder = null;
         NotifyChanged();
     }
 

@@ -63,7 +63,9 @@ public static class Fmt
         // becomes "1.234.56" and returns null.
         var cleaned = text.Replace("€", "").Replace(" ", "").Replace("\u00A0", "")
             .Replace("\u202F", "").Replace(',', '.').Trim();
+        // An amount beyond what whole cents hold in an int is invalid too.
         return decimal.TryParse(cleaned, NumberStyles.Number, CultureInfo.InvariantCulture, out var v)
+            && Math.Abs(v) <= int.MaxValue / 100m
             ? (int)Math.Round(v * 100m, MidpointRounding.AwayFromZero)
             : null;
     }

@@ -240,7 +240,7 @@ namespace SolveLin.Core.Billing
                     Amount(s * (charges ? Base(12) : 0)), Amount(s * (charges ? Vat(12) : 0)),
                     Amount(s * (charges ? Base(6) : 0)), Amount(s * (charges ? Vat(6) : 0)),
                     Amount(s * exempt), Amount(s * t.NetCents), Amount(s * t.VatCents), Amount(s * t.GrossCents),
-                    Day(d.DueDate), Amount(d.PaidCents), Day(d.PaidDate), DocumentStatus.Label(d.Status, d.Kind),
+                    Day(d.DueDate), Amount(s * d.PaidCents), Day(d.PaidDate), DocumentStatus.Label(d.Status, d.Kind),
                     d.StructuredReference ?? "", d.RelatedNumber ?? ""
                 });
             }

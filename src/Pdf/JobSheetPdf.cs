@@ -242,10 +242,10 @@ public static class JobSheetPdf
                 // This empty relative item pushes the gain to the right edge of the box.
                 r.RelativeItem();
                 // The gain is shown only when there is a positive stock value and a tuned value; a
-                // tuned figure below stock still prints a leading "+" before the negative
-                // difference, e.g. stock 150, tuned 140 gives "+-10".
+                // tuned figure below stock prints its own sign, e.g. stock 150, tuned 140 gives
+                // "-10".
                 if (stock is > 0 && tuned is { } t)
-                    r.AutoItem().AlignBottom().Text($"+{(int?)(t - stock)} {unit}").FontSize(12).Black().Italic().FontColor(PdfKit.Accent);
+                    r.AutoItem().AlignBottom().Text($"{(int?)(t - stock):+0;-0} {unit}").FontSize(12).Black().Italic().FontColor(PdfKit.Accent);
             });
         });
     }

@@ -151,7 +151,8 @@ public static class LocalImport
             // local data intact.
             target.Save();
 
-            // Moved expenses and documents are removed locally, as are clients without issued documents.
+            // Moved expenses and documents are removed locally, as are copied clients without issued
+            // documents.
             foreach (var expense in movedExpenses)
             {
                 local.RemoveReceipt(expense);
@@ -160,8 +161,9 @@ public static class LocalImport
             foreach (var document in movedDocuments)
                 local.Db.Documents.Remove(document);
             // Clients with issued documents stay, together with their vehicles, jobs and files,
-            // even when copies were made.
-            foreach (var client in local.Clients.ToList().Where(c => !local.HasIssuedDocuments(c)))
+            // even when copies were made; so do clients that the target already held, which were
+            // not copied.
+            foreach (var client in local.Clients.ToList().Where(c => !known.Contains(c.Uuid) && !local.HasIssuedDocuments(c)))
             {
                 foreach (var vehicle in local.VehiclesOf(client))
                 {

@@ -392,7 +392,10 @@ public class SyncEngine
                 if (SyncCoding.Sha256(bytes) != expense.ReceiptSha256) continue;
                 var path = _library.ReceiptFile(expense);
                 Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-                await File.WriteAllBytesAsync(path, bytes);
+                // Written to ".part" and then moved, like the tune files below, so a cut write
+                // leaves no receipt at the path that the check above trusts.
+                await File.WriteAllBytesAsync(path + ".part", bytes);
+                File.Move(path + ".part", path, overwrite: true);
                 // même bytes que côté serveur : l’envoi n’est pas à refaire
                 expense.UploadedSha = expense.ReceiptSha256;
                 changed = true;
@@ -683,7 +686,7 @@ public class SyncEngine
                     PayloadMapping.Apply(document, payload);
                     document.ClientUuid = parent is not null && clients.ContainsKey(parent) ? parent : null;
                     var before = document.SyncedHash;
-                    document.SyncedHash = SyncCoding.Hash(parent, PayloadMapping.ToPayload(document));
+                    document.SyncedHash = SyncCoding.Hash(document.ClientUuid, PayloadMapping.ToPayload(document));
                     changed |= before != document.SyncedHash;
                     continue;
                 }

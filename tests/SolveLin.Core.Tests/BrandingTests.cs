@@ -25,7 +25,7 @@ public class BrandingTests : TempRoot
     public void Offline_changes_stay_in_the_local_cache_and_a_snapshot_restores_them()
     {
         var logo = Billing.PaymentQr.Png("logo", 1);
-        var branding = new Branding { Folder = Root };
+        var branding = new Branding { Folder = Root, CompanyName = "Atelier Tuning SRL" };
         Assert.False(branding.IsCustomized);
         branding.AccentHex = "#E5383B";
         branding.Background = BackgroundMood.From("inconnu");
@@ -46,5 +46,8 @@ public class BrandingTests : TempRoot
         Assert.Equal((null, "#E5383B"), (branding.LogoSha, branding.Accent));
         branding.Reset();
         Assert.Equal((Branding.DefaultAccentHex, false), (branding.Accent, branding.IsCustomized));
+        branding.SaveLocalOnly(null, true);
+        reloaded.LoadLocal();
+        Assert.Equal((null, "noir", "Atelier Tuning SRL"), (reloaded.AccentHex, reloaded.Background.Id, branding.CompanyName));
     }
 }

@@ -70,10 +70,21 @@ public class LocalImportTests : TempRoot
         Assert.All(keptFiles, path => Assert.True(File.Exists(path)));
         Assert.All(movedFiles, path => Assert.False(File.Exists(path)));
 
+        // A local client that the account library already holds is left alone, with its vehicle.
+        var twin = new Client { LastName = "Jumeau" };
+        using (var local = new Library(LibraryId.Local))
+        {
+            local.Add(twin);
+            local.Add(new Vehicle { ClientUuid = twin.Uuid, Brand = "Audi" });
+            local.Save();
+        }
+        target.Add(new Client { Uuid = twin.Uuid, LastName = "Jumeau" });
+        target.Save();
         var again = LocalImport.Import(target);
         Assert.Equal((0, 0), (again.Clients, again.Documents));
         Assert.Equal(new[] { skipped }, again.SkippedDocuments);
         using var itself = new Library(LibraryId.Local);
+        Assert.Single(itself.VehiclesOf(itself.Client(twin.Uuid)!));
         Assert.Equal(0, LocalImport.Import(itself).Clients);
     }
 }

@@ -19,6 +19,7 @@ public abstract class TempRoot : IDisposable
         AppPaths.Root = Root;
         Preferences.Reload();
         Branding.Shared.Reset();
+        Branding.Shared.Folder = Branding.Shared.CompanyName = null;
         Environment.SetEnvironmentVariable("RALSARIO_SERVER", null);
     }
 

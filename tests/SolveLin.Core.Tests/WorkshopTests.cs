@@ -179,6 +179,7 @@ public class WorkshopTests : TempRoot
         Assert.Equal(-3002, Fmt.ParseCents(Fmt.Money(-3002)));
         Assert.Equal(3002, Fmt.ParseCents("30.02"));
         Assert.Null(Fmt.ParseCents("1.234,56"));
+        Assert.Null(Fmt.ParseCents("123456789012"));
         Assert.Null(Fmt.ParseCents(" "));
         Assert.Equal(21.5, Fmt.ParseDouble(Fmt.Rate(21.5)));
         Assert.Equal(1234567, Fmt.ParseInt(Fmt.Number(1234567)));
