@@ -79,7 +79,7 @@ public static class DocumentPdf
                         if (d.ServiceDate.HasValue) DateLine(col, "Prestation", d.ServiceDate.Value);
                         col.Item().AlignRight().Text(text =>
                         {
-                            text.DefaultTextStyle(s => s.FontSize(8).FontColor("#737373"));
+                            text.DefaultTextStyle(s => s.FontSize(8).FontColor(PdfKit.Grey));
                             // The page counters are filled in by QuestPDF at layout time, giving
                             // for example "Page 2/3".
                             text.Span("Page "); text.CurrentPageNumber(); text.Span("/"); text.TotalPages();
@@ -128,13 +128,13 @@ public static class DocumentPdf
                         });
                         table.Header(h =>
                         {
-                            static IContainer Head(IContainer x) => x.Background("#1A1A1A").PaddingVertical(6).PaddingHorizontal(4);
+                            static IContainer Head(IContainer x) => x.Background(PdfKit.Ink).PaddingVertical(6).PaddingHorizontal(4);
                             h.Cell().Element(Head).PaddingLeft(4).Text("DESCRIPTION").FontSize(7.5f).ExtraBold().FontColor(Colors.White);
                             foreach (var label in new[] { "QTÉ", "PU HTVA", "REMISE", "TVA" })
                                 h.Cell().Element(Head).AlignRight().Text(label).FontSize(7.5f).ExtraBold().FontColor(Colors.White);
                             h.Cell().Element(Head).PaddingRight(4).AlignRight().Text("TOTAL HTVA").FontSize(7.5f).ExtraBold().FontColor(Colors.White);
                         });
-                        static IContainer Cell(IContainer x) => x.BorderBottom(0.5f).BorderColor("#DBDBDB").PaddingVertical(6).PaddingHorizontal(4);
+                        static IContainer Cell(IContainer x) => x.BorderBottom(0.5f).BorderColor(PdfKit.Line).PaddingVertical(6).PaddingHorizontal(4);
                         foreach (var line in d.Lines)
                         {
                             table.Cell().Element(Cell).PaddingLeft(4).Text(line.Description).FontSize(8.5f);
@@ -159,7 +159,7 @@ public static class DocumentPdf
                             foreach (var slice in totals.Vat)
                                 TotalLine(t, $"TVA {Fmt.Rate(slice.Rate)} sur {Fmt.Money(slice.BaseCents)}", Fmt.Money(slice.VatCents));
                         else TotalLine(t, "TVA", Fmt.Money(0));
-                        t.Item().LineHorizontal(1).LineColor("#1A1A1A");
+                        t.Item().LineHorizontal(1).LineColor(PdfKit.Ink);
                         t.Item().Row(r =>
                         {
                             r.RelativeItem().AlignRight().AlignMiddle().Text(d.Kind == "credit" ? "TOTAL CRÉDITÉ TVAC" : "TOTAL TVAC").FontSize(10).ExtraBold();
@@ -182,14 +182,14 @@ public static class DocumentPdf
                             // date.
                             m.Item().Text("Devis valable " + (d.ValidUntil is { } until ? "jusqu’au " + Fmt.Date(until) : "30 jours") +
                                 ". Bon pour accord (date et signature) :").FontSize(8.5f);
-                            m.Item().PaddingTop(26).Width(200).LineHorizontal(0.8f).LineColor("#DBDBDB");
+                            m.Item().PaddingTop(26).Width(200).LineHorizontal(0.8f).LineColor(PdfKit.Line);
                         }
                     });
 
                     // Only invoices get the payment box, and ShowEntire keeps it whole on one
                     // page.
                     if (d.Kind == "invoice")
-                        col.Item().PaddingTop(12).ShowEntire().Background("#F6F6F6").Padding(10)
+                        col.Item().PaddingTop(12).ShowEntire().Background(PdfKit.Soft).Padding(10)
                             .Row(r =>
                             {
                                 r.RelativeItem().Column(p =>
@@ -208,7 +208,7 @@ public static class DocumentPdf
                                     r.ConstantItem(96).AlignMiddle().Column(q =>
                                     {
                                         q.Item().Width(86).Height(86).AlignCenter().Svg(qr);
-                                        q.Item().AlignCenter().Text("Scannez pour payer").FontSize(6.5f).FontColor("#737373");
+                                        q.Item().AlignCenter().Text("Scannez pour payer").FontSize(6.5f).FontColor(PdfKit.Grey);
                                     });
                                 // The paid stamp is added only on invoices whose status is exactly
                                 // "paid".
@@ -221,7 +221,7 @@ public static class DocumentPdf
                     if (d.Notes.Length > 0)
                         col.Item().PaddingTop(10).Text(d.Notes).FontSize(8.5f);
                     if (footer.Length > 0 && d.Kind != "credit")
-                        col.Item().PaddingTop(14).Text(footer).FontSize(7).FontColor("#737373");
+                        col.Item().PaddingTop(14).Text(footer).FontSize(7).FontColor(PdfKit.Grey);
                 });
 
                 page.Footer().Column(f =>
@@ -234,7 +234,7 @@ public static class DocumentPdf
                         seller.VatNumber.Length == 0 ? "" : "TVA " + seller.VatNumber,
                         seller.Iban.Length == 0 ? "" : "IBAN " + seller.Iban, seller.Email, seller.Phone }
                         .Where(s => s.Length > 0);
-                    f.Item().AlignCenter().Text(string.Join(" · ", parts)).FontSize(7).FontColor("#737373");
+                    f.Item().AlignCenter().Text(string.Join(" · ", parts)).FontSize(7).FontColor(PdfKit.Grey);
                 });
 
                 // Watermark brouillon — une facture sans n° n'a pas de force légale.
@@ -248,14 +248,14 @@ public static class DocumentPdf
     private static void DateLine(ColumnDescriptor col, string label, DateTime date) =>
         col.Item().AlignRight().Text(text =>
         {
-            text.Span(label + " : ").FontSize(9).FontColor("#737373");
+            text.Span(label + " : ").FontSize(9).FontColor(PdfKit.Grey);
             text.Span(Fmt.ShortDate(date)).FontSize(9);
         });
 
     private static void TotalLine(ColumnDescriptor col, string label, string value) =>
         col.Item().Row(r =>
         {
-            r.RelativeItem().AlignRight().Text(label).FontSize(9).FontColor("#737373");
+            r.RelativeItem().AlignRight().Text(label).FontSize(9).FontColor(PdfKit.Grey);
             r.ConstantItem(100).AlignRight().Text(value).FontSize(9.5f).SemiBold();
         });
 
@@ -263,7 +263,7 @@ public static class DocumentPdf
     {
         // Only the client block is boxed, which sets it apart visually from the issuer.
         if (boxed)
-            container = container.Background("#F6F6F6").Padding(10);
+            container = container.Background(PdfKit.Soft).Padding(10);
         container.Column(c =>
         {
             c.Spacing(2);
@@ -275,8 +275,8 @@ public static class DocumentPdf
             if (party.Company.Length > 0 && party.Name.Length > 0) c.Item().Text(party.Name);
             foreach (var line in party.AddressLines) c.Item().Text(line);
             if (party.VatNumber.Length > 0) c.Item().Text("TVA : " + party.VatNumber).SemiBold();
-            if (party.Email.Length > 0) c.Item().Text(party.Email).FontSize(8.5f).FontColor("#737373");
-            if (party.Phone.Length > 0) c.Item().Text(party.Phone).FontSize(8.5f).FontColor("#737373");
+            if (party.Email.Length > 0) c.Item().Text(party.Email).FontSize(8.5f).FontColor(PdfKit.Grey);
+            if (party.Phone.Length > 0) c.Item().Text(party.Phone).FontSize(8.5f).FontColor(PdfKit.Grey);
         });
     }
 }

@@ -40,12 +40,12 @@ public static class JobSheetPdf
         var brand = Branding.Shared;
 
         // Fichiers de l'intervention (origine puis modifiés) ; à défaut, ceux du véhicule.
-        var attached = library.FilesOf(job).Where(f => f.Kind == "original").Concat(library.FilesOf(job).Where(f => f.Kind == FileKind.Modified)).ToList();
+        var attached = library.FilesOf(job).Where(f => f.Kind == FileKind.Original).Concat(library.FilesOf(job).Where(f => f.Kind == FileKind.Modified)).ToList();
         // The vehicle's files are used only when the job itself has none and a vehicle exists;
         // once the job has any file, the vehicle's files are never listed.
         var files = attached.Count > 0 || vehicle is null
             ? attached
-            : library.FilesOf(vehicle).Where(f => f.Kind == "original").Concat(library.FilesOf(vehicle).Where(f => f.Kind == FileKind.Modified)).ToList();
+            : library.FilesOf(vehicle).Where(f => f.Kind == FileKind.Original).Concat(library.FilesOf(vehicle).Where(f => f.Kind == FileKind.Modified)).ToList();
 
         return Document.Create(doc =>
         {
@@ -184,7 +184,7 @@ public static class JobSheetPdf
                     r.RelativeItem().Column(c =>
                     {
                         c.Item().Text("Signature client").FontSize(8).FontColor(PdfKit.Grey);
-                        c.Item().PaddingTop(30).Width(180).LineHorizontal(1).LineColor("#DBDBDB");
+                        c.Item().PaddingTop(30).Width(180).LineHorizontal(1).LineColor(PdfKit.Line);
                     });
                     // The footer text follows the same logo rule as the header: the company name
                     // when a logo exists, otherwise the fixed slogan.
@@ -226,7 +226,7 @@ public static class JobSheetPdf
     /// </summary>
     private static void Power(IContainer container, string title, string unit, int? stock, int? tuned)
     {
-        container.Background("#F6F6F6").Padding(10).Column(c =>
+        container.Background(PdfKit.Soft).Padding(10).Column(c =>
         {
             c.Spacing(4);
             c.Item().Text(title.ToUpperInvariant()).FontSize(8).ExtraBold().FontColor(PdfKit.Grey);
@@ -245,7 +245,7 @@ public static class JobSheetPdf
                 // tuned figure below stock prints its own sign, e.g. stock 150, tuned 140 gives
                 // "-10".
                 if (stock is > 0 && tuned is { } t)
-                    r.AutoItem().AlignBottom().Text($"{(int?)(t - stock):+0;-0} {unit}").FontSize(12).Black().Italic().FontColor(PdfKit.Accent);
+                    r.AutoItem().AlignBottom().Text($"{t - stock:+0;-0} {unit}").FontSize(12).Black().Italic().FontColor(PdfKit.Accent);
             });
         });
     }

@@ -78,5 +78,5 @@ internal static class PdfKit
     }
 
     /// <summary>One-decimal figure in Belgian French format (35,5).</summary>
-    public static string Dec1(double v) => v.ToString("0.0", System.Globalization.CultureInfo.GetCultureInfo("fr-BE"));
+    public static string Dec1(double v) => v.ToString("0.0", Fmt.Culture);
 }

@@ -65,7 +65,7 @@ public static class PowerCurvePdf
                         r.AutoItem().Width(3).Height(22).Background(PdfKit.Accent);
                         r.AutoItem().PaddingLeft(8).Column(c =>
                         {
-                            c.Item().Text("C O U R B E S").FontSize(8).Medium().FontColor("#737373");
+                            c.Item().Text("C O U R B E S").FontSize(8).Medium().FontColor(PdfKit.Grey);
                             c.Item().Text("DE PUISSANCE").FontSize(9).Black().LetterSpacing(0.1f);
                         });
                         r.RelativeItem().AlignRight().AlignMiddle()
@@ -112,18 +112,18 @@ public static class PowerCurvePdf
                     col.Item().Row(r =>
                     {
                         r.Spacing(14);
-                        r.RelativeItem().Element(c => Peaks(c, "ORIGINE", "#1A1A1A", Colors.White, PowerCurve.Peaks(curve.Stock)));
+                        r.RelativeItem().Element(c => Peaks(c, "ORIGINE", PdfKit.Ink, Colors.White, PowerCurve.Peaks(curve.Stock)));
                         // "—" means no stage name, so the header reads just "REPROGRAMMATION".
                         r.RelativeItem().Element(c => Peaks(c, job.Stage == "—" ? "REPROGRAMMATION" : $"REPROG · {job.Stage.ToUpperInvariant()}",
                                                             PdfKit.Accent, onAccent, PowerCurve.Peaks(curve.Tuned)));
                         r.ConstantItem(104).Column(c =>
                         {
                             c.Spacing(4);
-                            c.Item().Text("GAIN").FontSize(8).ExtraBold().FontColor("#737373");
+                            c.Item().Text("GAIN").FontSize(8).ExtraBold().FontColor(PdfKit.Grey);
                             c.Item().Text($"+{curve.GainHP} ch").FontSize(18).Italic().Black().FontColor(PdfKit.Accent);
                             c.Item().Text($"+{curve.GainNm} Nm").FontSize(14).Italic().Black().FontColor(PdfKit.Accent);
                             c.Item().Text(Percent(curve.GainHP, curve.StockHP) + " · " + Percent(curve.GainNm, curve.StockNm))
-                                .FontSize(7.5f).SemiBold().FontColor("#737373");
+                                .FontSize(7.5f).SemiBold().FontColor(PdfKit.Grey);
                         });
                     });
                 });
@@ -133,7 +133,7 @@ public static class PowerCurvePdf
                     f.Item().PaddingBottom(10).Text("Courbes indicatives, établies à partir des puissances et " +
                             "couples maximums d’origine et après reprogrammation. Elles illustrent le gain obtenu " +
                             "et ne remplacent pas un relevé sur banc de puissance.")
-                        .FontSize(7).Italic().FontColor("#737373");
+                        .FontSize(7).Italic().FontColor(PdfKit.Grey);
                     f.Item().Row(r =>
                     {
                         // filet vermeil, nom en pied, filet vermeil — le sceau SolveLin
@@ -155,7 +155,7 @@ public static class PowerCurvePdf
         if (right) row = row.AlignRight();
         row.Text(t =>
         {
-            t.Span(label + " : ").FontColor("#737373");
+            t.Span(label + " : ").FontColor(PdfKit.Grey);
             // Null or empty values print "—", so every label still lines up with a value.
             t.Span(string.IsNullOrEmpty(value) ? "—" : value!).Bold();
         });
@@ -167,7 +167,7 @@ public static class PowerCurvePdf
         {
             c.Item().Background(color).PaddingHorizontal(8).PaddingVertical(5)
                 .Text(title).FontSize(8).ExtraBold().FontColor(onColor);
-            c.Item().Background("#F6F6F6").Padding(8).Column(p =>
+            c.Item().Background(PdfKit.Soft).Padding(8).Column(p =>
             {
                 p.Spacing(3);
                 p.Item().Text($"Pmax : {PdfKit.Dec1(peaks.PowerHP)} ch @ {peaks.PowerRpm} tr/mn")
