@@ -75,11 +75,11 @@ public static class BillingService
         {
             // The job price is in euros and already includes VAT; when VAT is charged the unit
             // price is taken net, e.g. 500 € at 21 % gives 50000 / 1.21 = 41322 cents.
-            var euro = price * 100d;
+            var cents = price * 100d;
             line.UnitCents = (int)Math.Round(
                 VatMode.ChargesVat(settings.VatModeValue)
-                    ? euro / (1d + settings.DefaultVatRate / 100d)
-                    : euro,
+                    ? cents / (1d + settings.DefaultVatRate / 100d)
+                    : cents,
                 MidpointRounding.AwayFromZero);
         }
         return line;
@@ -208,13 +208,12 @@ public static class BillingService
             settings.LocalCounters = counters;
         }
 
-        // The issue date is today's local midnight stored in UTC, like the due and validity dates
-        // below.
-        var issueDate = today.ToUniversalTime();
         document.Counter = counter;
         document.Period = period;
         document.Number = Numbering.Format(pattern, counter, today);
-        document.IssueDate = issueDate;
+        // The issue date is today's local midnight stored in UTC, like the due and validity dates
+        // below.
+        document.IssueDate = today.ToUniversalTime();
         // A buyer already set, for instance copied from the invoice onto a credit note, is kept;
         // otherwise it is frozen from the client now.
         document.Buyer ??= document.BuyerInfo(client);

@@ -156,13 +156,13 @@ public static class PeppolUbl
         x.Close("cac:LegalMonetaryTotal");
 
         // Line IDs start at 1 and follow the order of the lines.
-        var number2 = 0;
+        var lineNumber = 0;
         foreach (var line in document.Lines)
         {
-            number2++;
+            lineNumber++;
             var lineTag = creditNote ? "cac:CreditNoteLine" : "cac:InvoiceLine";
             x.Open(lineTag);
-            x.Leaf("cbc:ID", number2.ToString());
+            x.Leaf("cbc:ID", lineNumber.ToString());
             x.Leaf(creditNote ? "cbc:CreditedQuantity" : "cbc:InvoicedQuantity", Dec(line.Quantity), ("unitCode", "C62"));
             x.Money("cbc:LineExtensionAmount", line.NetCents);
             // The first line of the text is the item name; anything after the first newline

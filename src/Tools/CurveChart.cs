@@ -70,8 +70,7 @@ public class CurveChartModel
                 return (l, step);
         }
         // Past step 500 the axis starts at zero with a step covering 110% of the peak.
-        var fallback = Math.Ceiling(high * 1.1 / Divisions);
-        return (0, fallback);
+        return (0, Math.Ceiling(high * 1.1 / Divisions));
     }
 
     /// <summary>Trace lissé (Catmull-Rom en Bézier cubique) passant par les points donnés.</summary>

@@ -38,18 +38,18 @@ public static class HexDiff
 
     public static DiffResult? Compare(string pathA, string pathB)
     {
-        byte[] A, B;
+        byte[] a, b;
         try
         {
-            A = File.ReadAllBytes(pathA);
-            B = File.ReadAllBytes(pathB);
+            a = File.ReadAllBytes(pathA);
+            b = File.ReadAllBytes(pathB);
         }
         catch
         {
             // Any read failure on either file yields null rather than an exception.
             return null;
         }
-        return Compare(A, B);
+        return Compare(a, b);
     }
 
     public static DiffResult Compare(byte[] x, byte[] y)
