@@ -111,7 +111,7 @@ public class ApiClient
         => (await Send<AcceptResponse>($"/api/app/intake/{id}/accept", HttpMethod.Post, new { }, token)).ClientUuid;
 
     public Task RejectRequest(int id, string token)
-        => Send<System.Text.Json.JsonElement>($"/api/app/intake/{id}", HttpMethod.Delete, null, token);
+        => Send<JsonElement>($"/api/app/intake/{id}", HttpMethod.Delete, null, token);
 
     /// <summary>Lien signé vers l'éditeur d'un devis/facture.</summary>
     public Task<LinkInfo> QuoteLink(string documentUuid, string token)

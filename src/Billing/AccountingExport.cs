@@ -204,7 +204,7 @@ namespace SolveLin.Core.Billing
         /// The conversion goes through decimal to avoid binary rounding, then uses a comma for the
         /// decimal separator: -12345 gives "-123,45".
         /// </summary>
-        static string Amount(int cents) => ((decimal)cents / 100).ToString("0.00", CultureInfo.InvariantCulture).Replace('.', ',');
+        static string Amount(int cents) => (cents / 100m).ToString("0.00", CultureInfo.InvariantCulture).Replace('.', ',');
         static string Day(DateTime? date) => date is { } d ? Fmt.ShortDate(d) : "";
 
         /// <summary>Every booked document, one line each, with the VAT split by rate where there is one.</summary>

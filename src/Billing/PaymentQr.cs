@@ -23,7 +23,7 @@ public static class PaymentQr
         var name = seller.DisplayName.Length > 70
             ? seller.DisplayName[..70] : seller.DisplayName;
         // EPC wants a dot as the decimal separator, invariantly.
-        var amount = "EUR" + ((decimal)d.DueCents / 100)
+        var amount = "EUR" + (d.DueCents / 100m)
             .ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
         var remittance = d.StructuredReference ?? "Facture " + d.Number;
         // The fields follow the EPC order; the two blank lines are the purpose and structured

@@ -72,7 +72,7 @@ public class PowerCurve
         var rpms = Enumerable.Range(0, (profile.MaxRpm - profile.MinRpm) / 100 + 1)
             .Select(i => profile.MinRpm + i * 100)
             .ToList();
-        var torqueShape = rpms.Select(r => (double)shape.Torque(r)).ToList();
+        var torqueShape = rpms.Select(r => shape.Torque(r)).ToList();
         double torqueMax = torqueShape.Max();
         // Dividing by the sampled maximum puts the highest torque point at exactly 1, so the
         // curve's torque peak equals the entered peak torque.
