@@ -160,12 +160,6 @@ public class PendingDeletion
     public DateTime CreatedAt { get; set; } = DateTime.UtcNow;
 }
 
-public static class JobStatus
-{
-    public const string Planned = "Planifié", InProgress = "En cours", Done = "Terminé", Cancelled = "Annulé";
-    public static readonly string[] All = { Planned, InProgress, Done, Cancelled };
-}
-
 /// <summary>
 /// Catégories de dépenses, pour le livre des recettes et dépenses.
 /// Correspondance avec les grilles de la déclaration TVA belge (indicatif).
